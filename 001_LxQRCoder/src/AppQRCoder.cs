@@ -1,0 +1,24 @@
+using System.Security;
+using System.Drawing;
+using QRCoder;
+
+namespace LxQRCoder
+{
+    public class AppQRCoder
+    {
+        
+        public void GenQRCode(string userName, string serviceName, string strPlainText, string strFileName)
+        {
+            string t1 = "otpauth://totp/" + serviceName + ":" + userName + "?" + "secret=" + strPlainText + "&" + "issuer=" + serviceName;
+
+            QRCodeGenerator qrGenerator = new QRCodeGenerator();
+            QRCodeData qrCodeData = qrGenerator.CreateQrCode(t1, QRCodeGenerator.ECCLevel.Q);
+            QRCode qrCode = new QRCode(qrCodeData);
+
+            // Each QR module is drawn 20 pixels square.
+            Bitmap qrCodeImage = qrCode.GetGraphic(20);
+
+            qrCodeImage.Save(strFileName);
+        }
+    }
+}
