@@ -112,7 +112,7 @@ namespace Beltaro.NewServicePack.Windows.Classes
             if (intValue == 100)
                 progressBar.Value = 100;
             else
-                progressBar.Value = (intValue == 0 ? intValue : ((progressBar.Value + intValue) >= 100 ? 100 : intValue));
+                progressBar.Value = (intValue == 0 ? intValue : ((progressBar.Value + intValue) >= 100 ? 100 : progressBar.Value + intValue));
         }
 
         public void FillTextBox(TextBox textBox, string strText)

@@ -23,14 +23,14 @@ namespace NewUtil.Classes
 
         public void ZipFiles(string inputFolderPath, string outputPathAndFile, string password)
         {
-            Zip.Class.Zip.FastZip fz = new Zip.Class.Zip.FastZip();
+            ICSharpCode.SharpZipLib.Zip.FastZip fz = new ICSharpCode.SharpZipLib.Zip.FastZip();
 
             // A blank password creates an unencrypted archive.
             if (!String.IsNullOrWhiteSpace(password))
                 fz.Password = password;
 
             // true recursión zip must be Full Zip
-            fz.CreateZip(inputFolderPath, outputPathAndFile, true, String.Empty);
+            fz.CreateZip(outputPathAndFile, inputFolderPath, true, String.Empty);
         }
 
         public void UnZipFiles(string zipPathAndFile)
@@ -54,7 +54,7 @@ namespace NewUtil.Classes
         /// </summary>
         public void UnZipFiles(string zipPathAndFile, string outputFolder, string specifcFile, string password)
         {
-            Zip.Class.Zip.FastZip fz = new Zip.Class.Zip.FastZip();
+            ICSharpCode.SharpZipLib.Zip.FastZip fz = new ICSharpCode.SharpZipLib.Zip.FastZip();
 
             if (!String.IsNullOrWhiteSpace(password))
                 fz.Password = password;
