@@ -99,7 +99,13 @@ class Server
         while (true)
         {
             var client = listener.AcceptTcpClient();
-            new Thread(() => { try { new Client(server, client.GetStream()).Serve(); } catch (IOException) { } finally { client.Close(); } }).Start();
+            new Thread(() =>
+            {
+                try { new Client(server, client.GetStream()).Serve(); }
+                catch (IOException) { }
+                catch (Exception e) { Console.Error.WriteLine(e); }
+                finally { client.Close(); }
+            }).Start();
         }
     }
 }
