@@ -51,6 +51,8 @@ class Sql : TSqlFragmentVisitor
 
     public static string Of(TSqlFragment x, HashSet<string> vars) => string.Concat(new Sql(x, vars).t);
 
+    public static string Of(TSqlFragment x, out HashSet<string> vars) => Of(x, vars = new HashSet<string>());
+
     // @x becomes @X and @@IDENTITY becomes @_IDENTITY, both bound as SQLite parameters.
     string Var(string name)
     {
@@ -350,16 +352,14 @@ class Session
         }
     }
 
-    object Eval(ScalarExpression e, Dictionary<string, object> vars) => Scalar("SELECT " + Sql.Of(e, Used(out var used)), used, vars);
+    object Eval(ScalarExpression e, Dictionary<string, object> vars) => Scalar("SELECT " + Sql.Of(e, out var used), used, vars);
 
     // ScriptDom leaves the EXISTS keyword out of an EXISTS predicate's own tokens.
     bool Cond(BooleanExpression b, Dictionary<string, object> vars) =>
         Convert.ToInt64(Scalar("SELECT CASE WHEN " + (b is ExistsPredicate && b.ScriptTokenStream[b.FirstTokenIndex].TokenType != TSqlTokenType.Exists ? "EXISTS " : "")
-            + Sql.Of(b, Used(out var used)) + " THEN 1 ELSE 0 END", used, vars)) == 1;
+            + Sql.Of(b, out var used) + " THEN 1 ELSE 0 END", used, vars)) == 1;
 
-    static HashSet<string> Used(out HashSet<string> used) => used = new HashSet<string>();
-
-    SqliteCommand Command(TSqlFragment f, Dictionary<string, object> vars) => Command(Sql.Of(f, Used(out var used)), used, vars);
+    SqliteCommand Command(TSqlFragment f, Dictionary<string, object> vars) => Command(Sql.Of(f, out var used), used, vars);
 
     // The variables that the statement names are bound as parameters: @@ ones from the session.
     SqliteCommand Command(string sql, HashSet<string> used, Dictionary<string, object> vars)
