@@ -19,6 +19,8 @@ public class DataTests
 
         Assert.True(user.IsAuthentication);
         Assert.Equal(Settings.DataBase, user.DataBase);
+        // Under Mono the Administrators role is root's.
+        Assert.Equal(Environment.UserName == "root", user.IsAdministrator());
         using (var connection = data.GetSqlConnection(user.ConnectionString))
         {
             connection.Open();
