@@ -13,15 +13,13 @@ public class ServicePackTests
     readonly clsData data = new clsData();
     readonly string cs = Settings.ConnectionString;
 
-    static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-
     DataRow[] Items(int id) => data.GetDataTable(CommandType.Text, "SELECT Transacao, Status, Mensagem FROM LxProcessoSPItem WHERE IdLxProcessoSP = @Id ORDER BY Id",
         new[] { new SqlParameter("@Id", id) }, cs).Rows.Cast<DataRow>().ToArray();
 
     [Fact]
     public void ARunExecutesScriptsCopiesFilesAndRecordsFailures()
     {
-        string package = NewFolder(), target = NewFolder(), view = "vw" + Settings.NewName(), proc = "sp" + Settings.NewName();
+        string package = Settings.NewFolder(), target = Settings.NewFolder(), view = "vw" + Settings.NewName(), proc = "sp" + Settings.NewName();
         File.WriteAllText(Path.Combine(package, $"001-{view}.sql"), $"CREATE VIEW {view} AS SELECT Id, SP FROM LxProcessoSP\nGO\nINSERT INTO TRANSACOES (CONTROL_SISTEMA) SELECT SP FROM {view} WHERE 1 = 0\n");
         File.WriteAllText(Path.Combine(package, $"002-{proc}.sql"), $"CREATE PROCEDURE {proc} @Id INT AS\nBEGIN\n  SELECT SP FROM LxProcessoSP WHERE Id = @Id\nEND\n");
         File.WriteAllText(Path.Combine(package, "003-erro.sql"), "CREATE TABLE (");
@@ -77,7 +75,7 @@ public class ServicePackTests
     [Fact]
     public void DescriptorsAreReadFromTheirXml()
     {
-        string folder = NewFolder(), file = Path.Combine(folder, "ServicePack.xml"), versions = Path.Combine(folder, "VersaoLiberada.xml");
+        string folder = Settings.NewFolder(), file = Path.Combine(folder, "ServicePack.xml"), versions = Path.Combine(folder, "VersaoLiberada.xml");
         File.WriteAllText(file, @"<ServicePack><Versao><SPCompleto>SPK 7.2.10</SPCompleto><VersaoSPCompleto>7.2.10.3</VersaoSPCompleto><SP>SPK10</SP>
             <VersaoSP>10</VersaoSP><VersaoSPMes>05</VersaoSPMes><VersaoSPAno>2024</VersaoSPAno><BuildSP>3</BuildSP><ParametroSP>-a</ParametroSP></Versao>
             <PastaDestino><Pasta>Bin</Pasta></PastaDestino></ServicePack>");

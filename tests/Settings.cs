@@ -1,8 +1,10 @@
 using System;
+using System.IO;
 using NewUtil.Classes;
 
 /// <summary>
-/// Where the database tests find the SQL Server stand-in that test.sh starts.
+/// Where the database tests find the SQL Server stand-in that test.sh starts, and fresh names
+/// and folders for each test.
 /// </summary>
 static class Settings
 {
@@ -18,4 +20,6 @@ static class Settings
     public static string ConnectionString => new clsData().GetConnectionString(DataSource, Login, Password, DataBase);
 
     public static string NewName() => "T" + Guid.NewGuid().ToString("N");
+
+    public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
 }

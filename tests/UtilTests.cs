@@ -11,8 +11,6 @@ public class UtilTests
 {
     class Item { public int Id { get; set; } public string Nome { get; set; } public int? Pai { get; set; } }
 
-    static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-
     [Fact]
     public void IEnumerableToDataTableAndRelation()
     {
@@ -43,7 +41,7 @@ public class UtilTests
     public void ZipFilesAndUnZipFilesInTheirFourForms()
     {
         var functions = new clsFunctions();
-        string source = NewFolder(), target = NewFolder();
+        string source = Settings.NewFolder(), target = Settings.NewFolder();
         Directory.CreateDirectory(Path.Combine(source, "sub"));
         File.WriteAllText(Path.Combine(source, "a.txt"), "A");
         File.WriteAllText(Path.Combine(source, "sub", "b.sql"), "B");

@@ -125,6 +125,9 @@ class Session
 
     public Session(Server server, Database db) { Server = server; Db = db; }
 
+    // Statements inside a procedure or sp_executesql end on DONEINPROC, others on DONE.
+    byte DoneToken => depth > 0 ? (byte)0xFF : (byte)0xFD;
+
     // Runs a batch; an error ends it with SQL Server's number and wording.
     public void Run(string text, Dictionary<string, object> vars, bool rpc)
     {
@@ -172,7 +175,7 @@ class Session
         switch (s)
         {
             case BeginEndBlockStatement b:
-                foreach (var x in b.StatementList.Statements) Exec(x, vars);
+                Exec(b.StatementList, vars);
                 break;
             case IfStatement i:
                 if (Cond(i.Predicate, vars)) Exec(i.ThenStatement, vars);
@@ -242,14 +245,14 @@ class Session
                 {
                     using var r = Command(sel, vars).ExecuteReader();
                     Out.Rows(r);
-                    Out.Done(depth > 0 ? (byte)0xFF : (byte)0xFD, 0x10, 0xC1, Out.LastRowCount);
+                    Out.Done(DoneToken, 0x10, 0xC1, Out.LastRowCount);
                     break;
                 }
             case InsertStatement or UpdateStatement or DeleteStatement:
                 {
                     int n = Command(s, vars).ExecuteNonQuery();
                     if (s is InsertStatement && n > 0) identity = Scalar("SELECT last_insert_rowid()", new(), vars);
-                    Out.Done(depth > 0 ? (byte)0xFF : (byte)0xFD, 0x10, 0, n);
+                    Out.Done(DoneToken, 0x10, 0, n);
                     break;
                 }
             case SetOnOffStatement or PrintStatement:
