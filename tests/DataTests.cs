@@ -61,7 +61,14 @@ public class DataTests
         Assert.Equal(1, set.Tables[1].Rows[0]["Total"]);
 
         Assert.Equal(new[] { "um", "dois" }, data.GetTableList($"SELECT Nome FROM {table} ORDER BY Id", cs).Select(r => r["Nome"]));
-        Assert.Equal(2, data.GetReaderList($"SELECT Nome FROM {table}", cs).Count);
+        var connection = data.GetSqlConnection(cs);
+        Assert.Equal(new[] { "um", "dois" }, data.GetReaderList($"SELECT Nome FROM {table} ORDER BY Id", connection).Select(r => r["Nome"]));
+        Assert.Equal(ConnectionState.Closed, connection.State);
+        var reader = data.GetSqlDataReader($"SELECT COUNT(*) FROM {table}", connection);
+        Assert.True(reader.Read());
+        Assert.Equal(2, reader.GetInt32(0));
+        reader.Close();
+        Assert.Equal(ConnectionState.Closed, connection.State);
         Assert.Contains("Invalid object name", Assert.Throws<SqlException>(() => data.GetScalar(CommandType.Text, "SELECT * FROM NaoExiste", cs)).Message);
     }
 

@@ -23,6 +23,7 @@ public class ServicePackTests
         File.WriteAllText(Path.Combine(package, $"001-{view}.sql"), $"CREATE VIEW {view} AS SELECT Id, SP FROM LxProcessoSP\nGO\nINSERT INTO TRANSACOES (CONTROL_SISTEMA) SELECT SP FROM {view} WHERE 1 = 0\n");
         File.WriteAllText(Path.Combine(package, $"002-{proc}.sql"), $"CREATE PROCEDURE {proc} @Id INT AS\nBEGIN\n  SELECT SP FROM LxProcessoSP WHERE Id = @Id\nEND\n");
         File.WriteAllText(Path.Combine(package, "003-erro.sql"), "CREATE TABLE (");
+        File.WriteAllText(Path.Combine(package, $"004-{view}-Itens.sql"), $"CREATE VIEW [{view}-Itens] AS SELECT Id FROM LxProcessoSPItem");
         File.WriteAllText(Path.Combine(package, "leiame.txt"), "novo");
         File.WriteAllText(Path.Combine(package, "PastaDestino.xml"), "<Pastas><PastaDestino><Pasta>Bin</Pasta></PastaDestino><PastaDestino><Pasta>Relatorios</Pasta></PastaDestino></Pastas>");
         Directory.CreateDirectory(Path.Combine(target, "Bin"));
@@ -36,6 +37,7 @@ public class ServicePackTests
         {
             functions.ExecSql(new FileInfo(Path.Combine(package, $"001-{view}.sql")), id, 1, cs, "7.2");
             functions.ExecSql(new FileInfo(Path.Combine(package, $"002-{proc}.sql")), id, 1, cs, "7.2");
+            functions.ExecSql(new FileInfo(Path.Combine(package, $"004-{view}-Itens.sql")), id, 1, cs, "7.2");
         }
         functions.CopiarArquivo(new FileInfo(Path.Combine(package, "leiame.txt")), target, id, 2, cs, "7.2");
 
@@ -63,13 +65,13 @@ public class ServicePackTests
     public void AtualizarTabelaTransaoesRemovesSpkUnlessTheCleanValueExists()
     {
         string tag = Guid.NewGuid().ToString("N").Substring(0, 8).ToUpper();
-        foreach (var value in new[] { $"SPK  {tag}A ", $"{tag}B  SPK", $"{tag}B", $"{tag}C" })
+        foreach (var value in new[] { $"SPK  {tag}A ", $"{tag}B  SPK", $"{tag}B", $"{tag}C", $"SPK {tag}C" })
             data.GetNonQuery(CommandType.Text, "INSERT INTO TRANSACOES (CONTROL_SISTEMA) VALUES (@Valor)", new[] { new SqlParameter("@Valor", value) }, cs);
 
         new clsFunctionsSP().AtualizarTabelaTransaoes(cs);
 
         var values = data.GetTableList($"SELECT CONTROL_SISTEMA FROM TRANSACOES WHERE CONTROL_SISTEMA LIKE '%{tag}%' ORDER BY CONTROL_SISTEMA", cs).Select(r => r[0]);
-        Assert.Equal(new[] { $"{tag}A", $"{tag}B", $"{tag}B  SPK", $"{tag}C" }, values);
+        Assert.Equal(new[] { $"{tag}A", $"{tag}B", $"{tag}B  SPK", $"{tag}C", $"SPK {tag}C" }, values);
     }
 
     [Fact]

@@ -11,14 +11,12 @@ namespace LxQRCoder
         {
             string t1 = "otpauth://totp/" + serviceName + ":" + userName + "?" + "secret=" + strPlainText + "&" + "issuer=" + serviceName;
 
-            QRCodeGenerator qrGenerator = new QRCodeGenerator();
-            QRCodeData qrCodeData = qrGenerator.CreateQrCode(t1, QRCodeGenerator.ECCLevel.Q);
-            QRCode qrCode = new QRCode(qrCodeData);
-
+            using (QRCodeGenerator qrGenerator = new QRCodeGenerator())
+            using (QRCodeData qrCodeData = qrGenerator.CreateQrCode(t1, QRCodeGenerator.ECCLevel.Q))
+            using (QRCode qrCode = new QRCode(qrCodeData))
             // Each QR module is drawn 20 pixels square.
-            Bitmap qrCodeImage = qrCode.GetGraphic(20);
-
-            qrCodeImage.Save(strFileName);
+            using (Bitmap qrCodeImage = qrCode.GetGraphic(20))
+                qrCodeImage.Save(strFileName);
         }
     }
 }

@@ -130,10 +130,10 @@ namespace Beltaro.NewServicePack.Windows.Classes
             string strText = "";
             // Each element is cast to string, so an element of any other type throws.
             foreach (string Text in text)
-                strText += Text + "\n";
+                strText += Text + Environment.NewLine;
             // Text that is empty or only whitespace clears the box. Otherwise an extra newline
             // follows the last line.
-            textBox.Text = (string.IsNullOrWhiteSpace(strText) ? "" : strText + "\n");
+            textBox.Text = (string.IsNullOrWhiteSpace(strText) ? "" : strText + Environment.NewLine);
         }
 
         public void FillRichTextBox(RichTextBox richTextBox, string strText)

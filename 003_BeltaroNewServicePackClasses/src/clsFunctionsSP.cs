@@ -60,8 +60,8 @@ namespace Beltaro.NewServicePack.Classes
         {
             try
             {
-                string[] arr = arquivo.Name.Split('-');
-                // The object name is the part after the first dash, without extension, trimmed and
+                string[] arr = arquivo.Name.Split(new char[] { '-' }, 2);
+                // The object name is all that follows the first dash, without extension, trimmed and
                 // upper-cased, e.g. "001-spGetItem.sql" gives "SPGETITEM"; with no dash the whole
                 // name is used.
                 string NomeArquivo = arr.Count() > 1 ? arr[1].Replace(arquivo.Extension, "").Trim().ToUpper() : arr[0].Replace(arquivo.Extension, "").Trim().ToUpper();
@@ -87,19 +87,19 @@ namespace Beltaro.NewServicePack.Classes
                         case "FN":
                         case "IF":
                         case "TF":
-                            data.GetNonQuery(CommandType.Text, string.Format("DROP FUNCTION [{0}].[{1}]", item.NameSchema.Trim().ToUpper(), NomeArquivo), strConnectionString);
+                            data.GetNonQuery(CommandType.Text, string.Format("DROP FUNCTION [{0}].[{1}]", item.NameSchema, item.NameObject), strConnectionString);
                             break;
 
                         case "V":
-                            data.GetNonQuery(CommandType.Text, string.Format("DROP VIEW [{0}].[{1}]", item.NameSchema.Trim().ToUpper(), NomeArquivo), strConnectionString);
+                            data.GetNonQuery(CommandType.Text, string.Format("DROP VIEW [{0}].[{1}]", item.NameSchema, item.NameObject), strConnectionString);
                             break;
 
                         case "P":
-                            data.GetNonQuery(CommandType.Text, string.Format("DROP PROCEDURE [{0}].[{1}]", item.NameSchema.Trim().ToUpper(), NomeArquivo), strConnectionString);
+                            data.GetNonQuery(CommandType.Text, string.Format("DROP PROCEDURE [{0}].[{1}]", item.NameSchema, item.NameObject), strConnectionString);
                             break;
 
                         case "TR":
-                            data.GetNonQuery(CommandType.Text, string.Format("DROP TRIGGER [{0}].[{1}]", item.NameSchema.Trim().ToUpper(), NomeArquivo), strConnectionString);
+                            data.GetNonQuery(CommandType.Text, string.Format("DROP TRIGGER [{0}].[{1}]", item.NameSchema, item.NameObject), strConnectionString);
                             break;
                     }
                 }
@@ -275,8 +275,7 @@ namespace Beltaro.NewServicePack.Classes
         }
         /// <summary>
         /// Removes "SPK" from CONTROL_SISTEMA values, collapses repeated spaces and trims them; a
-        /// value is left as is when the value with SPK removed already exists, so no duplicate is
-        /// created.
+        /// value is left as is when its cleaned value already exists, so no duplicate is created.
         /// </summary>
         public void AtualizarTabelaTransaoes(string strConnectionString)
         {
@@ -304,17 +303,17 @@ namespace Beltaro.NewServicePack.Classes
 		                                        -- Remove 'SPK'
 		                                        SET @UpdatedControlSistema = REPLACE(@UpdatedControlSistema, 'SPK', '')
 		
+		                                        -- Remove espaços duplicados
+		                                        WHILE CHARINDEX('  ', @UpdatedControlSistema) > 0
+		                                        BEGIN
+			                                        SET @UpdatedControlSistema = REPLACE(@UpdatedControlSistema, '  ', ' ')
+		                                        END
+
+		                                        -- Remove espaços no início e no fim
+		                                        SET @UpdatedControlSistema = LTRIM(RTRIM(@UpdatedControlSistema))
+
 		                                        IF	NOT EXISTS	(SELECT CONTROL_SISTEMA  FROM TRANSACOES  WHERE CONTROL_SISTEMA=@UpdatedControlSistema)
 		                                        BEGIN
-
-			                                        -- Remove espaços duplicados
-			                                        WHILE CHARINDEX('  ', @UpdatedControlSistema) > 0
-			                                        BEGIN
-				                                        SET @UpdatedControlSistema = REPLACE(@UpdatedControlSistema, '  ', ' ')
-			                                        END
-
-			                                        -- Remove espaços no início e no fim
-			                                        SET @UpdatedControlSistema = LTRIM(RTRIM(@UpdatedControlSistema))
 
 			                                        UPDATE TRANSACOES
 			                                        SET CONTROL_SISTEMA = @UpdatedControlSistema

@@ -143,9 +143,10 @@ namespace NewUtil.Classes
 
         public List<IDataRecord> GetReaderList(String sqlCommandText, SqlConnection sqlConnection)
         {
-            // The reader is enumerated once into records. Values are read through the reader those
-            // records came from.
-            return GetSqlDataReader(sqlCommandText, sqlConnection).Cast<IDataRecord>().ToList();
+            // The reader is enumerated once into records that hold copies of its values, then it
+            // is closed with its connection.
+            using (SqlDataReader sqlDataReader = GetSqlDataReader(sqlCommandText, sqlConnection))
+                return sqlDataReader.Cast<IDataRecord>().ToList();
         }
 
         public List<DataRow> GetTableList(String sqlCommandText, String strDataSource, String strUser, String strPassword, String strDataBase)
@@ -174,8 +175,8 @@ namespace NewUtil.Classes
         }
 
         /// <summary>
-        /// The connection is opened here and left open for the caller. Disposing the command does
-        /// not close the returned reader or its connection.
+        /// The connection is opened here and closes when the caller closes the returned reader.
+        /// Disposing the command does not close the returned reader.
         /// </summary>
         public SqlDataReader GetSqlDataReader(String sqlCommandText, SqlConnection sqlConnection)
         {
@@ -183,7 +184,7 @@ namespace NewUtil.Classes
             {
                 sqlConnection.Open();
 
-                return sqlCommand.ExecuteReader();
+                return sqlCommand.ExecuteReader(CommandBehavior.CloseConnection);
             }
         }
 
