@@ -117,7 +117,7 @@ namespace Beltaro.NewServicePack.Windows.Classes
 
         public void FillTextBox(TextBox textBox, string strText)
         {
-            textBox.Text = (string.IsNullOrWhiteSpace(strText) ? "" : strText + "\n");
+            textBox.Text = (string.IsNullOrWhiteSpace(strText) ? "" : strText + Environment.NewLine);
         }
 
         public void FillTextBox(TextBox textBox)
