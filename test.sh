@@ -11,7 +11,7 @@ export SQL_DATASOURCE=${SQL_DATASOURCE:-127.0.0.1,$SQL_PORT}
 dotnet build ServicePack.slnx
 dotnet build stubs/SqlServer
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --port "$SQL_PORT" --login "$SQL_LOGIN" --password "$SQL_PASSWORD" \
-    --database "$SQL_DATABASE" --script 003_BeltaroNewServicePackClasses/sql/ServicePack.sql --database "$SQL_EMPTY_DATABASE" &
+    --database "$SQL_DATABASE" --script Beltaro.NewServicePack.Classes/sql/ServicePack.sql --database "$SQL_EMPTY_DATABASE" &
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 for i in $(seq 100); do (echo > /dev/tcp/127.0.0.1/$SQL_PORT) 2>/dev/null && break; kill -0 $server; sleep 0.2; done

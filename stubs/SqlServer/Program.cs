@@ -1,7 +1,7 @@
 // A plain stand-in for SQL Server, not the real product. It speaks TDS on 127.0.0.1 to
 // System.Data.SqlClient and keeps each database in an in-memory SQLite database.
 // dotnet run --project stubs/SqlServer -- --port 14330 --login sa --password <pw>
-//     --database SERVICEPACK --script 003_BeltaroNewServicePackClasses/sql/ServicePack.sql [--database …]
+//     --database SERVICEPACK --script Beltaro.NewServicePack.Classes/sql/ServicePack.sql [--database …]
 // A --script runs, split on GO lines, in the --database given before it.
 using System.Globalization;
 using System.Net;
