@@ -9,10 +9,10 @@ namespace LxQRCoder
         
         public void GenQRCode(string userName, string serviceName, string strPlainText, string strFileName)
         {
-            string t1 = "otpauth://totp/" + serviceName + ":" + userName + "?" + "secret=" + strPlainText + "&" + "issuer=" + serviceName;
+            string strUri = "otpauth://totp/" + serviceName + ":" + userName + "?" + "secret=" + strPlainText + "&" + "issuer=" + serviceName;
 
             using (QRCodeGenerator qrGenerator = new QRCodeGenerator())
-            using (QRCodeData qrCodeData = qrGenerator.CreateQrCode(t1, QRCodeGenerator.ECCLevel.Q))
+            using (QRCodeData qrCodeData = qrGenerator.CreateQrCode(strUri, QRCodeGenerator.ECCLevel.Q))
             using (QRCode qrCode = new QRCode(qrCodeData))
             // Each QR module is drawn 20 pixels square.
             using (Bitmap qrCodeImage = qrCode.GetGraphic(20))

@@ -42,10 +42,10 @@ namespace NewUtil.Classes
                         {
                             if (sk != null)
                             {
-                                string SID = sk.GetValue("DisplayName") as string;
-                                if (!string.IsNullOrEmpty(SID))
+                                string strDisplayName = sk.GetValue("DisplayName") as string;
+                                if (!string.IsNullOrEmpty(strDisplayName))
                                 {
-                                    if (SID.Contains(softwareName))
+                                    if (strDisplayName.Contains(softwareName))
                                         return sk.GetValue("DisplayVersion") as string;
                                 }
                             }
